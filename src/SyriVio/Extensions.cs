@@ -1,0 +1,35 @@
+using System;
+using SyriVio.Communication;
+using log4net;
+using Hosting;
+
+namespace SyriVio
+{
+    public static class Extensions
+    {
+        private static readonly ILog Log = LogManager.GetLogger(typeof(Extensions));
+
+        /// <summary>
+        /// Stops any existing host, ignoring failures, then creates and starts a new one. The new
+        /// host is returned even if Start failed; check IsOk.
+        /// </summary>
+        public static AlvelioServiceHostBase NewHost<TService, TKeepalive>(this AlvelioServiceHostBase variable, string endpointName)
+        {
+            if (variable != null)
+            {
+                Log.DebugFormat("Trying to stop service {0} for new host on {1}", variable, endpointName);
+                try
+                {
+                    variable.Stop();
+                }
+                catch (Exception)
+                { 
+
+                }
+            }
+            var test = new ManagedServiceHost<TService, TKeepalive>(endpointName);
+            test.Start();
+            return test;
+        }
+    }
+}
