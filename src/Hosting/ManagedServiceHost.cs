@@ -44,7 +44,7 @@ namespace Hosting
         {
             try
             {
-                serviceHost = new ServiceHost(typeof(TService), BaseAddress);
+                serviceHost = new System.ServiceModel.ServiceHost(typeof(TService), BaseAddress);
 
                 serviceHost.AddServiceEndpoint(typeof(TServiceContract), EndpointFactory.CreatePipeBinding, endpointString);
                 serviceHost.Credentials.ClientCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.Custom;

@@ -50,10 +50,9 @@ namespace ServiceBindings
         {
             get
             {
-                var certificate = new X509Certificate2();
-                // The embedded certificate is imported again on every access, so each caller gets
+                // The embedded certificate is loaded again on every access, so each caller gets
                 // its own instance.
-                certificate.Import(global::SyriVio.Properties.Resource.CertTest, "", X509KeyStorageFlags.Exportable);
+                var certificate = new X509Certificate2(global::SyriVio.Properties.Resource.CertTest, "", X509KeyStorageFlags.Exportable);
                 return certificate;
             }
         }

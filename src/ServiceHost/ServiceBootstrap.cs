@@ -6,7 +6,7 @@ using System.ServiceProcess;
 using FileScanning;
 using FileWatching;
 using Csis.Utilities;
-using Csis.Utilities.Configuration.DebugFlags;
+using Belrabex.Utilities.Configuration.DebugFlags;
 using SyriVio.lib;
 using log4net;
 

@@ -8,12 +8,9 @@ namespace SyriVio
     using System.ServiceProcess;
     using System.Threading;
 
-    using Agent.Core.Downloading;
     using Agent.Core.Licensing;
     using Agent.Core.Logging;
     using Agent.Core.Policy;
-    using Agent.Core.RemovalTools;
-    using Agent.Core.Scanning;
     using Agent.Core.SecDNS;
     using Agent.Core.Updating;
     using Agent.ServiceCore.BlackBoardService;
@@ -23,9 +20,8 @@ namespace SyriVio
     using Belrabex.Utilities;
     using Belrabex.Utilities.BlackBoard;
     using Belrabex.Utilities.Configuration.DebugFlags;
-    using Belrabex.Utilities.Policy;
 
-    using SyriVio.Communication;
+    using global::SyriVio.Communication;
 
     using log4net;
 
@@ -38,7 +34,6 @@ namespace SyriVio
     using Agent.ServiceCore.Patching;
     using Agent.ServiceCore.RemovalTools;
     using Agent.ServiceCore.Scanning;
-    using Agent.ServiceCore.SecDNS;
     using Agent.ServiceCore.Updating;
     using Agent.ServiceCore.Monitoring;
 
@@ -153,7 +148,7 @@ namespace SyriVio
                             {
                                 // A null host means the components have not started yet, so the
                                 // whole host list is logged for context.
-                                Log.WarnFormat(StringLookup.HiFSBPfCLY(5180), string.Join(StringLookup.HiFSBPfCLY(5224), hosts));
+                                Log.WarnFormat(StringLookup.HiFSBPfCLY(5180), string.Join(StringLookup.HiFSBPfCLY(5224), (object[])hosts));
                             }
                             else if (notOk)
                             {

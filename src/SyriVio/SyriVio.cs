@@ -33,8 +33,8 @@ namespace SyriVio
 
         public void Start()
         {
-            // Runs the same startup path as the service control manager, with null arguments.
-            this.OnStart(null);
+            // Runs the same startup path as the service control manager, with no arguments.
+            this.OnStart(new string[0]);
         }
 
         protected override void OnStart(string[] args)
@@ -111,6 +111,18 @@ namespace SyriVio
                 components.Dispose();
             }
             base.Dispose(disposing);
+        }
+
+        // Mono's ServiceBase does not implement RequestAdditionalTime; OnStop must still go on.
+        private new void RequestAdditionalTime(int milliseconds)
+        {
+            try
+            {
+                base.RequestAdditionalTime(milliseconds);
+            }
+            catch (NotImplementedException)
+            {
+            }
         }
 
         private void InitializeComponent()
