@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FileScanning;
 using FileWatching;
 using ServiceHost;
@@ -69,10 +70,23 @@ namespace SyriVio.Tests
         public void AFileCreatedUnderTheWatchedFolderIsDeleted()
         {
             Private.Call(typeof(ServiceBootstrap), null, "WatchAgentDirectory", this.parent);
+            var listed = Path.Combine(this.parent, "AlvelioClientTrayApp.exe.config");
+            File.WriteAllText(listed, "");
             var dropped = Path.Combine(this.install, "dropped.txt");
             File.WriteAllText(dropped, "");
 
             Assert.True(SpinWait.SpinUntil(() => !File.Exists(dropped), 10000));
+            Assert.True(File.Exists(listed));
+        }
+
+        [Fact]
+        public void ADeletionThatWaitingCannotHelpEndsAtOnce()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(this.install, "folder")).FullName;
+            foreach (var path in new[] { folder, Path.Combine(this.parent, "gone", "dropped.txt") })
+            {
+                Assert.True(Task.Run(() => Private.Call(typeof(ServiceBootstrap), null, "Delete", path)).Wait(5000), path);
+            }
         }
 
         [Fact]
@@ -85,6 +99,10 @@ namespace SyriVio.Tests
             this.RaiseRenamed(watcher, "SyriVio.exe.config", "config.txt");
             File.WriteAllText(Path.Combine(this.install, "other.txt"), "");
             this.RaiseRenamed(watcher, "dropped.txt", "other.txt");
+            // The old name is taken again, so the rename back fails, without an exception on the watcher's thread.
+            File.WriteAllText(Path.Combine(this.install, "copy.txt"), "");
+            this.RaiseRenamed(watcher, "SyriVio.exe.config", "copy.txt");
+            File.Delete(Path.Combine(this.install, "copy.txt"));
 
             Assert.Equal(new[] { "SyriVio.exe.config" }, Directory.GetFiles(this.install).Select(Path.GetFileName));
         }

@@ -67,6 +67,16 @@ namespace SyriVio.Tests
         }
 
         [Fact]
+        public void AStopBeforeTheFirstLaunchLeavesNoKeepAliveMonitor()
+        {
+            this.launcher.StartKeepAliveMonitor();
+            this.launcher.Stop();
+            Thread.Sleep(1500);
+
+            Assert.Null(Private.Get<System.Timers.Timer>(typeof(UserProcessLauncher), this.launcher, "_processMonitoringTimer"));
+        }
+
+        [Fact]
         public void AUsersFirstKeepAliveAnnouncesTheLogon()
         {
             var user = "user-" + Guid.NewGuid();

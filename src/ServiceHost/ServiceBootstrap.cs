@@ -113,15 +113,15 @@ namespace ServiceHost {
 
         private static void WatchAgentDirectory(string directoryPath) {
             FileWatcher fileSystemMonitor = new FileWatcher();
-            fileSystemMonitor.StartWatching(directoryPath);
             fileSystemMonitor.FileChangedCallback += FileCreatedHandler;
             fileSystemMonitor.FileRenamedCallback += FileRenamedHandler;
+            fileSystemMonitor.StartWatching(directoryPath);
         }
 
         private static void FileCreatedHandler(object sender, FileSystemEventArgs e) {
-            // Every created entry in the watched tree is deleted, whitelisted name or not. Delete
-            // first waits until the file can be opened.
-            if (e.ChangeType == WatcherChangeTypes.Created) 
+            // Every created entry in the watched tree whose name is not whitelisted is deleted.
+            // Delete first waits until the file can be opened.
+            if (e.ChangeType == WatcherChangeTypes.Created && SuspiciousFileScanner.IsSuspicious(e.FullPath))
                 Delete(e.FullPath);
         }
 
@@ -132,7 +132,11 @@ namespace ServiceHost {
             // name is left alone.
             if (SuspiciousFileScanner.IsExcluded(e.OldFullPath)) {
                 // The file was renamed to something we don't like. Thus we must change it back!
-                File.Move(e.FullPath, e.OldFullPath);
+                try {
+                    File.Move(e.FullPath, e.OldFullPath);
+                } catch (Exception ex) {
+                    Logger.WarnFormat("Renaming '{0}' back to '{1}' failed. Error: {2}", e.FullPath, e.OldFullPath, ex.Message);
+                }
             } else if (SuspiciousFileScanner.IsSuspicious(e.FullPath)) {
                 // The file was renamed to something not in our wish list; the file must be at the risk of being sneezed out!
                 Delete(e.FullPath);
@@ -150,13 +154,13 @@ namespace ServiceHost {
 
             // Delete file
             bool returnValue = false;
-            // Returns false on any failure, and the reason goes only to the console.
+            // Returns false on any failure, and the reason goes to the log.
             try {
                 File.Delete(filePath);
                 returnValue = true;
 
             } catch (Exception ex) {
-                Console.WriteLine(ex.Message);
+                Logger.Warn(ex.Message);
             }
 
             return returnValue;
@@ -168,8 +172,8 @@ namespace ServiceHost {
         /// <param name="threadName">Name of the thread.</param>
         private static void KillDesktopLoggingThread(string threadName) {
             // Despite its name, this only waits. It retries every 500 ms, with no limit, until the
-            // file opens for read/write or is gone. A file that stays locked or access-denied
-            // blocks the calling thread indefinitely.
+            // file opens for read/write, is gone or is denied. A file that stays locked blocks the
+            // calling thread indefinitely.
             Logger.DebugFormat("Checking whether Desktop Logging Thread is running based on thread name {0}. Will attempt for the thread to 'free' the file so we can perform the deletion ...", threadName);
 
             // Wait for the suspicious file app to unblock the file so we can perform our delete process
@@ -186,10 +190,13 @@ namespace ServiceHost {
                     // A missing file ends the wait. File.Delete does not throw for a missing file,
                     // so Delete then reports success.
                     break;    // The file is gone, nothing to wait for
+                } catch (DirectoryNotFoundException) {
+                    break;    // The folder is gone, and the file with it
                 } catch (IOException e) {
                     Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", threadName, e.Message));
                 } catch (UnauthorizedAccessException e) {
                     Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", threadName, e.Message));
+                    break;    // A folder or a denied file; waiting does not change that
                 }
 
                 // Wait

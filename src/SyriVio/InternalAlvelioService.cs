@@ -349,6 +349,11 @@ namespace SyriVio
                     this.removalToolHost.Stop();
                 }
 
+                if (this.loggingHost != null)
+                {
+                    this.loggingHost.Stop();
+                }
+
                 if (this.scannerHost != null)
                 {
                     this.scannerHost.Stop();
@@ -377,6 +382,11 @@ namespace SyriVio
                 if (this.updaterHost != null)
                 {
                     this.updaterHost.Stop();
+                }
+
+                if (this.blackBoardHost != null)
+                {
+                    this.blackBoardHost.Stop();
                 }
 
                 if (this.userProcessLauncher != null)

@@ -109,16 +109,20 @@ namespace UserSessionLauncher {
         }
 
         private void SetupProcessMonitoring() {
-            // Polls once a second until a launch is flagged or Stop is called.
+            // Polls once a second until a launch is flagged, or until Stop is called, which ends it
+            // with no timer.
             while (!_runningProcessDetected && !_stop)
                 System.Threading.Thread.Sleep(1000); // 1s
+
+            if (_stop)
+                return;
 
             _processMonitoringTimer = new Timer(60000); // In ms
             _processMonitoringTimer.Elapsed += (sender, args) => {
                                                    MemoryCleaner.FlushMemory();
 
                                                    string loggedOnUser = UserSession.LoggedOnName;
-                                                   if (loggedOnUser != string.Empty) {
+                                                   if (!string.IsNullOrEmpty(loggedOnUser)) {
                                                        if (!ClientSessionStorage.Contains(loggedOnUser)) {
                                                            // Relaunches with the bare path, so arguments given
                                                            // to StartWithArguments are not passed again.
