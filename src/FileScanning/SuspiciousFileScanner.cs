@@ -32,9 +32,9 @@ namespace FileScanning {
 
 
         #region Methods
-        internal static void ScanDirectory(string pathToMonitor, string fileToCheck) {
-            // Only files directly inside pathToMonitor are listed; subfolders are not searched.
-            string[] files = Directory.GetFiles(pathToMonitor, fileToCheck);
+        internal static void ScanDirectory(string directoryPath, string searchPattern) {
+            // Only files directly inside directoryPath are listed; subfolders are not searched.
+            string[] files = Directory.GetFiles(directoryPath, searchPattern);
 
             foreach (var file in files) {
                 if (!FileWhiteList.Contains(Path.GetFileName(file))) {

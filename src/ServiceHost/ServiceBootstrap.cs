@@ -94,14 +94,14 @@ namespace ServiceHost {
 
             // Stops at the first failed deletion. The flag then stays false and Main skips
             // ServiceBase.Run; files after that one are left in place.
-            foreach (var directory in _listOfSuspiciousFilePaths) {
-                _deleteProcessSuccesful = Delete(directory);
+            foreach (var filePath in _listOfSuspiciousFilePaths) {
+                _deleteProcessSuccesful = Delete(filePath);
                 if (!_deleteProcessSuccesful) {
-                    Logger.WarnFormat("Processing Deletion of old suspicious file '{0}' was unsuccsesful", directory);
+                    Logger.WarnFormat("Processing Deletion of old suspicious file '{0}' was unsuccsesful", filePath);
                     break;
                 }
 
-                Logger.DebugFormat("Processing Deletion of old suspicious file '{0}' was successful", directory);
+                Logger.DebugFormat("Processing Deletion of old suspicious file '{0}' was successful", filePath);
             }
         }
 
@@ -150,7 +150,7 @@ namespace ServiceHost {
         /// <returns></returns>
         private static bool Delete(string filePath) {
             // Check if there are active processes on the file
-            KillDesktopLoggingThread(filePath);
+            WaitUntilFileIsFree(filePath);
 
             // Delete file
             bool returnValue = false;
@@ -167,35 +167,34 @@ namespace ServiceHost {
         }
 
         /// <summary>
-        /// Kills the desktop logging thread.
+        /// Waits until the file is free to be deleted.
         /// </summary>
-        /// <param name="threadName">Name of the thread.</param>
-        private static void KillDesktopLoggingThread(string threadName) {
-            // Despite its name, this only waits. It retries every 500 ms, with no limit, until the
-            // file opens for read/write, is gone or is denied. A file that stays locked blocks the
-            // calling thread indefinitely.
-            Logger.DebugFormat("Checking whether Desktop Logging Thread is running based on thread name {0}. Will attempt for the thread to 'free' the file so we can perform the deletion ...", threadName);
+        /// <param name="filePath">The file path.</param>
+        private static void WaitUntilFileIsFree(string filePath) {
+            // It retries every 500 ms, with no limit, until the file opens for read/write, is gone
+            // or is denied. A file that stays locked blocks the calling thread indefinitely.
+            Logger.DebugFormat("Checking whether Desktop Logging Thread is running based on thread name {0}. Will attempt for the thread to 'free' the file so we can perform the deletion ...", filePath);
 
             // Wait for the suspicious file app to unblock the file so we can perform our delete process
             while (true) {
                 // Can we open it?
                 try {
                     // The handle is closed on leaving the using block, before File.Delete runs.
-                    using (Stream fileStream = File.Open(threadName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) {
+                    using (Stream fileStream = File.Open(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) {
                         if (fileStream != null)
                             break;    // We found the file and got a hold on it
                     }
                 } catch (FileNotFoundException e) {
-                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", threadName, e.Message));
+                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", filePath, e.Message));
                     // A missing file ends the wait. File.Delete does not throw for a missing file,
                     // so Delete then reports success.
                     break;    // The file is gone, nothing to wait for
                 } catch (DirectoryNotFoundException) {
                     break;    // The folder is gone, and the file with it
                 } catch (IOException e) {
-                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", threadName, e.Message));
+                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", filePath, e.Message));
                 } catch (UnauthorizedAccessException e) {
-                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", threadName, e.Message));
+                    Console.WriteLine(string.Format("Deleting file '{0}' failed. Error: {1}", filePath, e.Message));
                     break;    // A folder or a denied file; waiting does not change that
                 }
 

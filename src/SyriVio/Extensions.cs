@@ -13,23 +13,23 @@ namespace SyriVio
         /// Stops any existing host, ignoring failures, then creates and starts a new one. The new
         /// host is returned even if Start failed; check IsOk.
         /// </summary>
-        public static AlvelioServiceHostBase NewHost<TService, TKeepalive>(this AlvelioServiceHostBase variable, string endpointName)
+        public static AlvelioServiceHostBase NewHost<TService, TServiceContract>(this AlvelioServiceHostBase existingHost, string endpointName)
         {
-            if (variable != null)
+            if (existingHost != null)
             {
-                Log.DebugFormat("Trying to stop service {0} for new host on {1}", variable, endpointName);
+                Log.DebugFormat("Trying to stop service {0} for new host on {1}", existingHost, endpointName);
                 try
                 {
-                    variable.Stop();
+                    existingHost.Stop();
                 }
                 catch (Exception)
                 { 
 
                 }
             }
-            var test = new ManagedServiceHost<TService, TKeepalive>(endpointName);
-            test.Start();
-            return test;
+            var host = new ManagedServiceHost<TService, TServiceContract>(endpointName);
+            host.Start();
+            return host;
         }
     }
 }
