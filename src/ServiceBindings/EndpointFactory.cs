@@ -52,8 +52,7 @@ namespace ServiceBindings
             {
                 // The embedded certificate is loaded again on every access, so each caller gets
                 // its own instance.
-                var certificate = new X509Certificate2(global::SyriVio.Properties.Resource.CertTest, "", X509KeyStorageFlags.Exportable);
-                return certificate;
+                return new X509Certificate2(global::SyriVio.Properties.Resource.CertTest, "", X509KeyStorageFlags.Exportable);
             }
         }
     }

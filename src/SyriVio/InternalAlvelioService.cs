@@ -86,7 +86,6 @@ namespace SyriVio
                 // start.
                 if (!this.AreHostsHealthy())
                 {
-                    System.Action _action = null;
                     var sw = Stopwatch.StartNew();
                     // If StartComponents throws, the finally block still stops the timer, but the
                     // exception then leaves Start, so the loop and Stopping are not reached.
@@ -97,18 +96,12 @@ namespace SyriVio
                     finally
                     {
                         sw.Stop();
-                        var key = CommonAlvelioData.Registry.TimingDebugKey;
-                        //// ReSharper disable AccessToModifiedClosure
-                        if (_action == null)
-                        {
-                            _action = () =>
-                                {
-                                    Log.DebugFormat(StringLookup.HiFSBPfCLY(5066), sw.Elapsed);
-                                };
-                        }
-
-                        //// ReSharper restore AccessToModifiedClosure
-                        DebugFlagsCtrl.AssumeSet(key, _action);
+                        DebugFlagsCtrl.AssumeSet(
+                            CommonAlvelioData.Registry.TimingDebugKey,
+                            () =>
+                            {
+                                Log.DebugFormat(StringLookup.HiFSBPfCLY(5066), sw.Elapsed);
+                            });
                     }
                 }
 
@@ -253,9 +246,8 @@ namespace SyriVio
             // here.
             using (var reg = Registry.LocalMachine.CreateSubKey(StringLookup.HiFSBPfCLY(1352)))
             {
-                var osi = new OSInfo();
                 var agentVersion = new AgentInfo().Version;
-                Log.DebugFormat(StringLookup.HiFSBPfCLY(1398), osi);
+                Log.DebugFormat(StringLookup.HiFSBPfCLY(1398), new OSInfo());
 
                 // A failed version write is ignored so that it cannot stop the helper from
                 // launching.

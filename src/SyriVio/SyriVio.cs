@@ -18,10 +18,9 @@ namespace SyriVio
         {
             stop = new ManualResetEventSlim(false);
 
-            var currentDomain = AppDomain.CurrentDomain;
             // Logs fatal exceptions from any thread in the domain. Logging them does not stop the
             // process from terminating.
-            currentDomain.UnhandledException += CurrentDomainOnUnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
             InitializeComponent();
         }
 

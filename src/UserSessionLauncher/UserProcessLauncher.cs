@@ -43,7 +43,7 @@ namespace UserSessionLauncher {
 
         #region ctrl
         public void StartWithArguments(string[] args) {
-            Logger.DebugFormat("StartActiveUserProcess({0}) called", (object[]) args);
+            Logger.DebugFormat("StartActiveUserProcess({0}) called", args);
             _commandLineArguments = args;     
             new System.Threading.Thread(LaunchWhenLoggedOn).Start();
         }
