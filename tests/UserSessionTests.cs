@@ -38,9 +38,9 @@ namespace SyriVio.Tests
         [Fact]
         public void TheTrayAppIsStartedWithTheArgumentsOnceTheUserIsLoggedOn()
         {
-            this.launcher.StartWithArguments(new[] { "-job", "7" });
+            this.launcher.StartWithArguments(new[] { "-a", "b" });
 
-            Assert.True(SpinWait.SpinUntil(() => TrayRuns().Contains("-job 7"), 20000));
+            Assert.True(SpinWait.SpinUntil(() => TrayRuns().Contains("-a b"), 20000));
         }
 
         [Fact]
